@@ -1,6 +1,5 @@
 using System.Windows;
 using SqlExecNet.Model;
-using SqlExecNet.Service.Contract;
 
 namespace SqlExecNet
 {

@@ -27,6 +27,15 @@ namespace SqlExecNet
             remove { RemoveHandler(LoadDatabaseEvent, value); }
         }
 
+        public static readonly RoutedEvent LoadDatabasesEvent = EventManager.RegisterRoutedEvent(
+            "LoadDatabases", RoutingStrategy.Bubble, typeof (RoutedEventHandler), typeof (CtrlConnectionPanel));
+
+        public event RoutedEventHandler LoadDatabases
+        {
+            add { AddHandler(LoadDatabasesEvent, value); }
+            remove { RemoveHandler(LoadDatabasesEvent, value); }
+        }
+
         #endregion
 
         #region Public properties
@@ -220,6 +229,12 @@ namespace SqlExecNet
         {
             // raise event for loading tables of currently selected database
             RaiseEvent(new LoadDatabaseEventArgs(LoadDatabaseEvent, m_connectionData));
+        }
+
+        private void cboDatabase_DropDownOpened(object sender, EventArgs e)
+        {
+            // raise event for refilling the list of databases from the open connection
+            RaiseEvent(new RoutedEventArgs(LoadDatabasesEvent));
         }
 
         #endregion

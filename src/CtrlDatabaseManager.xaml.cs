@@ -975,7 +975,7 @@ namespace SqlExecNet
 
             if (tabControl.SelectedItem != null)
             {
-                string key = (tabControl.SelectedItem as TabItem).Name;
+                string key = (tabControl.SelectedItem as System.Windows.Controls.TabItem).Name;
                 Binding binding;
                 switch (key)
                 {

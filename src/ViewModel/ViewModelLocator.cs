@@ -13,7 +13,7 @@
 */
 
 using GalaSoft.MvvmLight.Ioc;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using SqlExecNet.Model;
 using SqlExecNet.Design;
 
