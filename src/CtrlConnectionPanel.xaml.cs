@@ -227,7 +227,9 @@ namespace SqlExecNet
 
         private void cboDatabase_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // raise event for loading tables of currently selected database
+            // raise event for loading tables of currently selected database; the editable combo copies
+            // the chosen item into Text only after this event, so it is copied here first
+            if (cboDatabase.SelectedItem != null) cboDatabase.Text = cboDatabase.SelectedItem.ToString();
             RaiseEvent(new LoadDatabaseEventArgs(LoadDatabaseEvent, m_connectionData));
         }
 
