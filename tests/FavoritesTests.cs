@@ -50,5 +50,18 @@ namespace SqlExecNet.Tests
 
             Assert.Equal(new[] { accessKey }, new Favorites().Items.Keys);
         }
+
+        [Fact]
+        public void SavingTheSameConnectionTwiceKeepsOneEntry()
+        {
+            var favorites = new Favorites();
+            string key = favorites.SaveItem(new ConnectionData { Server = "srv01", Database = "sales", Timeout = 15 });
+
+            Assert.Equal(key, favorites.SaveItem(new ConnectionData { Server = "srv01", Database = "sales", Timeout = 20 }));
+
+            var read = new Favorites();
+            Assert.Single(read.Items);
+            Assert.Equal(20, read.Items[key].Timeout);
+        }
     }
 }

@@ -109,9 +109,8 @@ namespace SqlExecNet.Model.CL
                     key = string.Format(connectionData.Server.ToUpper());
                     break;
             }
-            // Add throws on a key that is already present, so the same connection cannot be saved
-            // twice.
-            this.m_dicFavorites.Add(key, connectionData);
+            // Saving a key that is already present replaces the earlier entry, as LoadItems does.
+            this.m_dicFavorites[key] = connectionData;
             this.Save();
             // Reloading after save keeps memory in step with exactly what was written.
             this.LoadItems();

@@ -1,4 +1,5 @@
 using Microsoft.VisualBasic.ApplicationServices;
+using System;
 using System.IO;
 
 namespace SqlExecNet.Model.CL
@@ -22,8 +23,8 @@ namespace SqlExecNet.Model.CL
         {
             try
             {
-                // No newline is added, so entries written in a row run together on one line.
-                File.AppendAllText(FILE_PATH, string.Format("{0} - {1}", source, message));
+                // One entry a line.
+                File.AppendAllText(FILE_PATH, string.Format("{0} - {1}", source, message) + Environment.NewLine);
             }
             catch // Evitando lançar uma exceção por conta da escrita em arquivo. Conflitos de acesso.
             {

@@ -32,9 +32,9 @@ namespace SqlExecNet.Model.DL
 
         internal override void RestoreDatabase(string sourcePath, int timeout)
         {
-            // Overwrites the file named by the Database value; the copy fails if that file is
-            // still locked by an open connection.
-            File.Copy(sourcePath, m_connectionString.Database, true);
+            // Overwrites the database file, the connection string's Server value; the copy fails if
+            // that file is still locked by an open connection.
+            File.Copy(sourcePath, m_connectionString.Server, true);
         }
 
         internal override IDataAdapter CreateDataAdapter()
@@ -295,9 +295,8 @@ namespace SqlExecNet.Model.DL
         }
 
         /// <summary>
-        /// Returns an empty list unless index, column and type metadata all have rows, so a table
-        /// without any index reports no columns. Primary-key columns are listed first, then the
-        /// rest, each group in schema order.
+        /// Returns an empty list when the table has no column metadata. Primary-key columns are
+        /// listed first, then the rest, each group in schema order.
         /// </summary>
         internal override List<DataColumnInfo> GetColumns(string table)
         {
@@ -310,7 +309,7 @@ namespace SqlExecNet.Model.DL
             DataTable columnsTable = cnn.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[] { null, null, table });
             DataTable dataTypeTable = cnn.GetOleDbSchemaTable(OleDbSchemaGuid.Provider_Types, null);
 
-            if (HasRows(keyColumnUsageTable) && HasRows(dataTypeTable) && HasRows(columnsTable))
+            if (HasRows(columnsTable))
             {
                 List<DataColumnInfo> tmpPrimColumns = new List<DataColumnInfo>();
                 List<DataColumnInfo> tmpNoPrimColumns = new List<DataColumnInfo>();
