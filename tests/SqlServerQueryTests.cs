@@ -1,6 +1,8 @@
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using SqlExecNet.Model.DL;
 using Xunit;
 
@@ -35,9 +37,12 @@ namespace SqlExecNet.Tests
         [Fact]
         public void ConnectWhereNothingListensThrows()
         {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
             var data = m_server.ConnectionData("connectjob");
-            data.Server = "127.0.0.1,1";
+            data.Server = "127.0.0.1," + ((IPEndPoint)probe.LocalEndpoint).Port;
             data.Timeout = 3;
+            probe.Stop();
 
             using (var db = new DataBase())
             {

@@ -164,6 +164,7 @@ CREATE TEMP VIEW sysindexes AS SELECT rowid AS id, 1 AS indid, 'PK_' || name AS 
         }
         else if ((match = Regex.Match(text, $@"^DROP\s+TRIGGER\s+(?<name>{Name})\s*;?$", Options)).Success && Forget(match, "TR") > 0)
         {
+            // a kept T-SQL trigger; SQLite's own triggers are dropped by SQLite below
         }
         else if ((match = Regex.Match(text, @"^EXEC(?:UTE)?\s+sp_rename\s+(?<old>[^,]+?)\s*,\s*(?<new>.+?)\s*;?$", Options)).Success)
             Rename(Evaluate(match.Groups["old"].Value, parameters), Evaluate(match.Groups["new"].Value, parameters));

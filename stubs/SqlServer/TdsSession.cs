@@ -31,13 +31,21 @@ sealed class TdsSession
             byte[] message;
             while ((message = ReadMessage(out byte type)) != null)
             {
-                switch (type)
+                try
                 {
-                    case 0x12: Send(PreLoginResponse()); break;
-                    case 0x10: Send(Login(message)); break;
-                    case 0x01: Send(Execute(Encoding.Unicode.GetString(message, AllHeadersLength(message), message.Length - AllHeadersLength(message)), new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), false)); break;
-                    case 0x03: Send(Rpc(message)); break;
-                    case 0x06: Send(new TokenWriter().Done(0xFD, 0x20, 0, 0)); break;
+                    switch (type)
+                    {
+                        case 0x12: Send(PreLoginResponse()); break;
+                        case 0x10: Send(Login(message)); break;
+                        case 0x01: Send(Execute(Encoding.Unicode.GetString(message, AllHeadersLength(message), message.Length - AllHeadersLength(message)), new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase), false)); break;
+                        case 0x03: Send(Rpc(message)); break;
+                        case 0x06: Send(new TokenWriter().Done(0xFD, 0x20, 0, 0)); break;
+                    }
+                }
+                catch (Exception ex) when (ex is not IOException && ex is not SocketException)
+                {
+                    // A request the stand-in cannot handle fails alone, as an error to the client.
+                    Send(new TokenWriter().Error(ex.Message).Done(0xFD, 0x02, 0, 0));
                 }
             }
         }
