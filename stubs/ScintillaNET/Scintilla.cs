@@ -1,7 +1,7 @@
 // Stand-in for the ScintillaNET editor control: no package registry reachable here serves
 // ScintillaNET, so CtrlSQLEditor gets this small replacement built on a multiline WinForms TextBox.
 // It holds only the members CtrlSQLEditor uses. Text, selection, target, search and replace work on
-// the text; styling, lexer, margin, keyword and completion members only keep their values.
+// the text; styling, lexer, margin, keyword and completion members keep their values or do nothing.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -77,8 +77,6 @@ namespace ScintillaNET
     {
         private const int WM_CHAR = 0x0102;
 
-        private readonly Dictionary<int, string> m_keywords = new Dictionary<int, string>();
-
         public Scintilla()
         {
             Multiline = true;
@@ -115,16 +113,14 @@ namespace ScintillaNET
             set { SelectionLength = Math.Max(0, value - SelectionStart); }
         }
 
+        /// <summary>
+        /// The start of the word characters before the position (the editor asks only for those).
+        /// </summary>
         public int WordStartPosition(int position, bool onlyWordCharacters)
         {
             string text = Text;
             int start = Math.Min(Math.Max(position, 0), text.Length);
-            if (start == 0)
-                return 0;
-            bool word = IsWordChar(text[start - 1]);
-            if (onlyWordCharacters && !word)
-                return start;
-            while (start > 0 && IsWordChar(text[start - 1]) == word && !char.IsWhiteSpace(text[start - 1]))
+            while (start > 0 && IsWordChar(text[start - 1]))
                 start--;
             return start;
         }
@@ -177,7 +173,6 @@ namespace ScintillaNET
 
         public void SetKeywords(int set, string keywords)
         {
-            m_keywords[set] = keywords;
         }
 
         protected override void WndProc(ref Message m)

@@ -63,7 +63,7 @@ sealed class DatabaseFolder
     /// </summary>
     public string Resolve(string name, bool create)
     {
-        if (name.Length == 0 || name != Path.GetFileName(name) || name.StartsWith('.'))
+        if (name != Path.GetFileName(name))
             throw new SqlFailure($"Invalid database name '{name}'.");
         lock (this)
         {
@@ -98,12 +98,11 @@ CREATE TEMP VIEW sys_procedures AS SELECT name FROM standin_all_objects WHERE ty
 CREATE TEMP VIEW sys_triggers AS SELECT name FROM standin_all_objects WHERE type = 'TR';
 CREATE TEMP VIEW sys_all_objects AS SELECT id AS object_id, name FROM standin_all_objects;
 CREATE TEMP VIEW sys_all_sql_modules AS SELECT id AS object_id, definition FROM standin_all_objects WHERE definition IS NOT NULL;
-CREATE TEMP VIEW sysobjects AS SELECT id, name, type, type AS xtype, parent_obj FROM standin_all_objects;
+CREATE TEMP VIEW sysobjects AS SELECT id, name, type, parent_obj FROM standin_all_objects;
 CREATE TEMP VIEW syscolumns AS
     SELECT m.rowid AS id, p.cid + 1 AS colid, p.name AS name,
         lower(trim(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END)) AS xtype,
-        CASE WHEN instr(p.type, '(') > 0 THEN CAST(substr(p.type, instr(p.type, '(') + 1) AS INTEGER) END AS prec,
-        1 - p.""notnull"" AS isnullable
+        CASE WHEN instr(p.type, '(') > 0 THEN CAST(substr(p.type, instr(p.type, '(') + 1) AS INTEGER) END AS prec
     FROM main.sqlite_master m, pragma_table_info(m.name) p WHERE m.type IN ('table', 'view');
 CREATE TEMP VIEW systypes AS SELECT DISTINCT xtype, xtype AS name FROM syscolumns;
 CREATE TEMP VIEW sysindexkeys AS
@@ -267,7 +266,6 @@ CREATE TEMP VIEW sysindexes AS SELECT rowid AS id, 1 AS indid, 'PK_' || name AS 
                 case double real: raw.sqlite3_bind_double(statement, i, real); break;
                 case float single: raw.sqlite3_bind_double(statement, i, single); break;
                 case string text: raw.sqlite3_bind_text(statement, i, text); break;
-                case byte[] blob: raw.sqlite3_bind_blob(statement, i, blob); break;
                 default: raw.sqlite3_bind_null(statement, i); break;
             }
         }

@@ -160,14 +160,7 @@ sealed class TdsSession
         string database = Encoding.Unicode.GetString(login, offset, length * 2);
         if (database.Length == 0)
             database = "master";
-        try
-        {
-            m_sql = new SqlSession(m_databases, database);
-        }
-        catch (SqlFailure ex)
-        {
-            return new TokenWriter().Error(ex.Message).Done(0xFD, 0x02, 0, 0);
-        }
+        m_sql = new SqlSession(m_databases, database);
 
         var w = new TokenWriter();
         var ack = new TokenWriter().Byte(1).Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 }).BVarChar("SQL Server stand-in").Bytes(new byte[] { 16, 0, 0, 1 });
@@ -274,7 +267,8 @@ sealed class TdsReader
     }
 
     /// <summary>
-    /// TYPE_INFO and value of one parameter: integers, floats, bits, character and binary types.
+    /// TYPE_INFO and value of one parameter: integers, floats and character types, the types of the
+    /// program's parameters and of the columns the stand-in sends.
     /// </summary>
     public object Value()
     {
@@ -282,7 +276,6 @@ sealed class TdsReader
         switch (type)
         {
             case 0x26: // INTN
-            case 0x68: // BITN
                 Byte();
                 byte[] integer = Take(Byte());
                 switch (integer.Length)
@@ -300,15 +293,9 @@ sealed class TdsReader
                     return null;
                 return real.Length == 4 ? BitConverter.ToSingle(real) : BitConverter.ToDouble(real);
             case 0xE7: // NVARCHAR
-            case 0xEF: // NCHAR
             case 0xA7: // BIGVARCHAR
-            case 0xAF: // BIGCHAR
-            case 0xA5: // BIGVARBINARY
-            case 0xAD: // BIGBINARY
                 ushort maxLength = UShort();
-                bool binary = type == 0xA5 || type == 0xAD;
-                if (!binary)
-                    Take(5);
+                Take(5);
                 byte[] bytes;
                 if (maxLength == 0xFFFF)
                     bytes = Plp();
@@ -317,12 +304,9 @@ sealed class TdsReader
                     ushort length = UShort();
                     bytes = length == 0xFFFF ? null : Take(length);
                 }
-                return Decode(bytes, type);
-            case 0x63: // NTEXT
-            case 0x23: // TEXT
-                Take(4 + 5);
-                int textLength = BitConverter.ToInt32(Take(4));
-                return Decode(textLength < 0 ? null : Take(textLength), type);
+                if (bytes == null)
+                    return null;
+                return type == 0xE7 ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
             default:
                 throw new NotSupportedException($"The stand-in does not read parameters of TDS type 0x{type:X2}.");
         }
@@ -337,24 +321,6 @@ sealed class TdsReader
         while ((chunk = BitConverter.ToInt32(Take(4))) > 0)
             result.Write(Take(chunk));
         return result.ToArray();
-    }
-
-    private static object Decode(byte[] bytes, byte type)
-    {
-        if (bytes == null)
-            return null;
-        switch (type)
-        {
-            case 0xA5:
-            case 0xAD:
-                return bytes;
-            case 0xE7:
-            case 0xEF:
-            case 0x63:
-                return Encoding.Unicode.GetString(bytes);
-            default:
-                return Encoding.Latin1.GetString(bytes);
-        }
     }
 }
 
