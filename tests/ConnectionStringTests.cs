@@ -54,5 +54,15 @@ namespace SqlExecNet.Tests
             Assert.Equal(30, master.Timeout);
             Assert.Equal("sales", cs.Database);
         }
+
+        [Fact]
+        public void OneCharacterValuesReadBackAndAreSwapped()
+        {
+            var cs = new ConnectionString(DBMS.MSSQLServer, "srv01", "a", "sa", "secret", false, 5);
+
+            Assert.Equal("a", cs.Database);
+            Assert.Equal(5, cs.Timeout);
+            Assert.Equal("MASTER", new ConnectionString(cs, "MASTER").Database);
+        }
     }
 }

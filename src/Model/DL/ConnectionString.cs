@@ -135,10 +135,11 @@ namespace SqlExecNet.Model.DL
         // get value for specified key from connection string
         string GetConnectionStringValue(string key)
         {
-            // Matches the text after "key=" up to the next ';'. The key needs at least one
-            // preceding character, so a key at the very start is never found. Keys are not
-            // escaped, and a trailing key without ';' is not matched.
-            var match = Regex.Match(m_sConnectionString, @"(?<=^.+(" + key + @"=)).[^;]+(?=(;))");
+            // Matches the text (one or more characters) after "key=" up to the next ';'; an
+            // empty value gives "". The key needs at least one preceding character, so a key at
+            // the very start is never found. Keys are not escaped, and a trailing key without ';'
+            // is not matched.
+            var match = Regex.Match(m_sConnectionString, @"(?<=^.+(" + key + @"=))[^;]+(?=(;))");
             return match.Value;
         }
 
