@@ -175,7 +175,7 @@ namespace ScintillaNET
         /// </summary>
         public void AutoCShow(int lenEntered, string list)
         {
-            m_autoCEntries = (list ?? string.Empty).Split(new[] { AutoCSeparator }, StringSplitOptions.RemoveEmptyEntries);
+            m_autoCEntries = list.Split(new[] { AutoCSeparator }, StringSplitOptions.RemoveEmptyEntries);
             m_autoCStart = Math.Max(CurrentPosition - lenEntered, 0);
             AutoCFilter();
         }
@@ -233,7 +233,7 @@ namespace ScintillaNET
         {
             int caret = CurrentPosition;
             var entries = new List<string>();
-            if (caret >= m_autoCStart && caret <= TextLength)
+            if (caret >= m_autoCStart)
             {
                 string entered = Text.Substring(m_autoCStart, caret - m_autoCStart);
                 StringComparison comparison = AutoCIgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
@@ -273,7 +273,7 @@ namespace ScintillaNET
         {
             string entry = (string)m_autoCList.SelectedItem;
             m_autoCList.Visible = false;
-            if (entry == null || CurrentPosition < m_autoCStart)
+            if (CurrentPosition < m_autoCStart)
                 return;
             int caret = CurrentPosition;
             SelectionStart = m_autoCStart;
