@@ -52,6 +52,18 @@ namespace SqlExecNet.Tests
         }
 
         [Fact]
+        public void WithoutAFileTheListStartsEmptyAndTheFirstSaveMakesIt()
+        {
+            File.Delete(Path.Combine(m_folder, "favorites.xml"));
+
+            var favorites = new Favorites();
+            Assert.Empty(favorites.Items);
+            string key = favorites.SaveItem(new ConnectionData { Server = "srv01", Database = "sales" });
+
+            Assert.Equal(new[] { key }, new Favorites().Items.Keys);
+        }
+
+        [Fact]
         public void SavingTheSameConnectionTwiceKeepsOneEntry()
         {
             var favorites = new Favorites();

@@ -37,8 +37,10 @@ namespace SqlExecNet.Model.CL
         private void LoadItems()
         {
             XmlDocument xmlDoc = new XmlDocument();
-            // The file must already exist and have a root element; otherwise Load throws and
-            // construction fails.
+            // Without a file yet there is nothing to load; Save creates it. An existing file must
+            // have a root element, otherwise Load throws and construction fails.
+            if (!File.Exists(this.ConfigFilePath))
+                return;
             xmlDoc.Load(this.ConfigFilePath);
             XmlNodeList xmlNodes = xmlDoc.GetElementsByTagName("favorite");
             foreach (XmlNode curNode in xmlNodes)
@@ -64,7 +66,10 @@ namespace SqlExecNet.Model.CL
         private void Save()
         {
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.Load(this.ConfigFilePath);
+            if (File.Exists(this.ConfigFilePath))
+                xmlDoc.Load(this.ConfigFilePath);
+            else
+                xmlDoc.AppendChild(xmlDoc.CreateElement("favorites"));
             // The root element is cleared and rewritten from the dictionary, so the file always
             // mirrors memory.
             xmlDoc.DocumentElement.RemoveAll();
