@@ -24,9 +24,9 @@ namespace SqlExecNet
             resourceInfo = Application.GetResourceStream(new Uri(@"pack://application:,,,/Resources/changelog.txt"));
             txtChangelog.Text = new StreamReader(resourceInfo.Stream).ReadToEnd();
 
-            // Read relative to the current working directory, not from the embedded resources, so
-            // the window throws if license.txt is not found there.
-            txtLicense.Text = File.ReadAllText("license.txt");
+            // Read from the program's own folder, where license.txt is shipped, whatever the
+            // current working directory is.
+            txtLicense.Text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "license.txt"));
         }
 
         private void lnkProjectHomePage_RequestNavigate(object sender, RequestNavigateEventArgs e)
