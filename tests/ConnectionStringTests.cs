@@ -64,5 +64,14 @@ namespace SqlExecNet.Tests
             Assert.Equal(5, cs.Timeout);
             Assert.Equal("MASTER", new ConnectionString(cs, "MASTER").Database);
         }
+
+        [Fact]
+        public void EmptyDatabaseReadsEmptyAndIsSwapped()
+        {
+            var cs = new ConnectionString(DBMS.MSSQLServer, "srv01", "", "sa", "secret", false, 30);
+
+            Assert.Equal(string.Empty, cs.Database);
+            Assert.Equal("MASTER", new ConnectionString(cs, "MASTER").Database);
+        }
     }
 }

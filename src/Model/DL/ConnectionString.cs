@@ -146,8 +146,8 @@ namespace SqlExecNet.Model.DL
         // set new value for key
         void SetConnectionStringValue(string key, string value)
         {
-            // string to replace
-            var search = string.Format(@"(^|;)({0}={1})(;|$)", key, GetConnectionStringValue(key));
+            // string to replace; the old value is escaped, so characters such as '(' match as text
+            var search = string.Format(@"(^|;)({0}={1})(;|$)", key, Regex.Escape(GetConnectionStringValue(key)));
             // new string replacement
             var replace = string.Format(@";{0}={1};", key, value);
             // replace old value with new value
