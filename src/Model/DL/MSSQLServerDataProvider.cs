@@ -82,10 +82,12 @@ namespace SqlExecNet.Model.DL
             if (!String.IsNullOrEmpty(databseName))
             {
                 // A restore cannot replace a database this connection is using, so the connection
-                // is closed first when the names match.
+                // is closed first when the names match, and its pool cleared, since a closed pooled
+                // connection keeps its session in the database.
                 if (databseName == this.m_connection.Database)
                 {
                     this.m_connection.Close();
+                    SqlConnection.ClearPool(this.m_connection as SqlConnection);
                 }
                 try
                 {
