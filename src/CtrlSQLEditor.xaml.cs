@@ -79,7 +79,7 @@ namespace SqlExecNet
 
         /// <summary>
         /// Replace all works on the whole text and is case-sensitive. A single replace searches
-        /// from the caret to the end of the document and does not wrap.
+        /// from the caret to the end of the document, does not wrap, and selects what it put in.
         /// </summary>
         private void OnReplaceNext(object sender, RoutedEventArgs e)
         {
@@ -99,6 +99,10 @@ namespace SqlExecNet
                     // found text.
                     txtSql.TargetEnd = _startIndex + _args.ToFind.Length;
                     txtSql.ReplaceTarget(_args.ReplaceWith);
+                    // The replacement is selected, as a found match is, so the caret stands past it
+                    // and the next replace searches after it.
+                    txtSql.SelectionStart = _startIndex;
+                    txtSql.SelectionEnd = _startIndex + _args.ReplaceWith.Length;
                 }
             }
         }
