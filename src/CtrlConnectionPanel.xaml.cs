@@ -55,9 +55,10 @@ namespace SqlExecNet
                 m_connectionData.Database = (m_connectionData.DBMS != DBMS.MSAccess)
                     ? cboDatabase.Text
                     : string.Empty;
-                // Throws if the timeout box is empty or holds a number too large for an int; the
-                // preview handler blocks non-digits when typing but not when pasting.
-                m_connectionData.Timeout = Convert.ToInt32(numTimeout.Text);
+                // An empty box, or pasted text that is not a number for an int (the preview
+                // handler blocks non-digits only when typing), keeps the timeout already held.
+                int timeout;
+                if (Int32.TryParse(numTimeout.Text, out timeout)) m_connectionData.Timeout = timeout;
                 m_connectionData.Username = (m_connectionData.DBMS != DBMS.MSAccess)
                     ? txtUsername.Text
                     : string.Empty;
@@ -230,7 +231,7 @@ namespace SqlExecNet
             // raise event for loading tables of currently selected database; the editable combo copies
             // the chosen item into Text only after this event, so it is copied here first
             if (cboDatabase.SelectedItem != null) cboDatabase.Text = cboDatabase.SelectedItem.ToString();
-            RaiseEvent(new LoadDatabaseEventArgs(LoadDatabaseEvent, m_connectionData));
+            RaiseEvent(new LoadDatabaseEventArgs(LoadDatabaseEvent, ConnectionData));
         }
 
         private void cboDatabase_DropDownOpened(object sender, EventArgs e)
