@@ -251,6 +251,8 @@ namespace SqlExecNet
                 }
                 finally
                 {
+                    // a failed attempt, thrown or not, leaves the toggle ready to connect again
+                    tlbConnect.IsChecked = isConnectionOpen;
                     pnlConnection.SetConnectionState(isConnectionOpen, message);
                     this.Cursor = Cursors.Arrow;
                     RefreshLoadingStatus(string.Empty, false);
@@ -352,7 +354,7 @@ namespace SqlExecNet
                         foreach (string viewName in views)
                         {
                             lvwViews.Items.Add(new CustomListViewItem(viewName, FindResource("ImgBlack_View") as VisualBrush));
-                            IntelliSense.Items.Add(viewName);
+                            if (!IntelliSense.Items.Contains(viewName)) IntelliSense.Items.Add(viewName);
                         }
                     }
                     this.Cursor = Cursors.Arrow;
@@ -380,7 +382,7 @@ namespace SqlExecNet
                         foreach (string spName in storedProcs)
                         {
                             lvwStoredProcedures.Items.Add(new CustomListViewItem(spName, img));
-                            IntelliSense.Items.Add(spName);
+                            if (!IntelliSense.Items.Contains(spName)) IntelliSense.Items.Add(spName);
                         }
                     }
                     this.Cursor = Cursors.Arrow;
@@ -408,7 +410,7 @@ namespace SqlExecNet
                         foreach (DataRow rTrigger in triggers.Rows)
                         {
                             lvwTriggers.Items.Add(new CustomListViewItem(rTrigger["Name"].ToString(), img));
-                            IntelliSense.Items.Add(rTrigger["Name"].ToString());
+                            if (!IntelliSense.Items.Contains(rTrigger["Name"].ToString())) IntelliSense.Items.Add(rTrigger["Name"].ToString());
                         }
                     }
                     this.Cursor = Cursors.Arrow;
@@ -757,7 +759,8 @@ namespace SqlExecNet
                         }
                         else
                         {
-                            view.Filter = "[" + Utils.FormatStringSQL(header) + "] LIKE '%" + Utils.FormatStringSQL(filter) + "%'";
+                            // LIKE takes only text, so other types are compared as their text
+                            view.Filter = "Convert([" + Utils.FormatStringSQL(header) + "], 'System.String') LIKE '%" + Utils.FormatStringSQL(filter) + "%'";
                         }
                     }
                     catch (Exception ex)
@@ -843,6 +846,9 @@ namespace SqlExecNet
 
         private void mnuRenameStoredProcedure_Click(object sender, RoutedEventArgs e)
         {
+            // Nothing to rename while no procedure is selected.
+            if (this.lvwStoredProcedures.SelectedValue == null)
+                return;
             string oldName = (this.lvwStoredProcedures.SelectedValue as CustomListViewItem).Text;
             string newName = Microsoft.VisualBasic.Interaction.InputBox(
                 Properties.Resources.MessageInsertNewName, Properties.Resources.TitleRenameStoredProcedure, oldName);
@@ -888,7 +894,11 @@ namespace SqlExecNet
         private void mnuRunView_Click(object sender, RoutedEventArgs e)
         {
             string viewSql = this.edtView.Text;
-            viewSql = viewSql.Substring(viewSql.IndexOf("SELECT", StringComparison.CurrentCultureIgnoreCase));
+            // With no view shown, or no SELECT in its text, there is nothing to run.
+            int selectIndex = viewSql.IndexOf("SELECT", StringComparison.CurrentCultureIgnoreCase);
+            if (selectIndex < 0)
+                return;
+            viewSql = viewSql.Substring(selectIndex);
             edtSQLQuery.Text = viewSql;
             tabSQLQuery.IsSelected = true;
         }
