@@ -1,7 +1,6 @@
 using Microsoft.VisualBasic;
 using SqlExecNet.Model.CL;
 using SqlExecNet.Properties;
-using SqlExecNet.Model.DL;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -22,18 +21,6 @@ namespace SqlExecNet.Model.DL
         /// <param name="connectionString">Connection string details.</param>
         internal MSSQLServerDataProvider(IDbConnection connection, ConnectionString connectionString) : base(connection, connectionString)
         {
-        }
-
-        /// <summary>
-        /// Escapa um identificador para uso entre colchetes.
-        /// </summary>
-        /// <param name="name">Nome do identificador.</param>
-        /// <returns>Retorna o identificador escapado.</returns>
-        private static string QuoteIdentifier(string name)
-        {
-            // Doubling a closing bracket keeps a name like "a]b" inside one [..] identifier; a
-            // null name passes through as null.
-            return name == null ? null : name.Replace("]", "]]");
         }
 
         /// <summary>
@@ -64,7 +51,7 @@ namespace SqlExecNet.Model.DL
         {
             // The database name cannot be a parameter in BACKUP, so it is bracket-quoted; the disk
             // path can be, and is.
-            SqlCommand cmdBackup = this.CreateDbCommand(String.Format("BACKUP DATABASE [{0}] TO DISK = @DestinationPath", QuoteIdentifier(this.m_connectionString.Database)), timeout) as SqlCommand;
+            SqlCommand cmdBackup = this.CreateDbCommand(String.Format("BACKUP DATABASE [{0}] TO DISK = @DestinationPath", EscapeIdentifier(this.m_connectionString.Database)), timeout) as SqlCommand;
             cmdBackup.Parameters.Add("DestinationPath", SqlDbType.VarChar).Value = destinationPath;
             cmdBackup.ExecuteNonQuery();
         }
@@ -78,13 +65,13 @@ namespace SqlExecNet.Model.DL
         {
             // An empty or cancelled input box returns an empty string, which skips the restore
             // entirely.
-            string databseName = Interaction.InputBox(Resources.Message_InputDatabaseRestoreTo, Resources.TitleRestoreDatabase, this.m_connectionString.Database);
-            if (!String.IsNullOrEmpty(databseName))
+            string databaseName = Interaction.InputBox(Resources.Message_InputDatabaseRestoreTo, Resources.TitleRestoreDatabase, this.m_connectionString.Database);
+            if (!String.IsNullOrEmpty(databaseName))
             {
                 // A restore cannot replace a database this connection is using, so the connection
                 // is closed first when the names match, and its pool cleared, since a closed pooled
                 // connection keeps its session in the database.
-                if (databseName == this.m_connection.Database)
+                if (databaseName == this.m_connection.Database)
                 {
                     this.m_connection.Close();
                     SqlConnection.ClearPool(this.m_connection as SqlConnection);
@@ -96,7 +83,7 @@ namespace SqlExecNet.Model.DL
                     using (SqlConnection masterConnection = this.GetMASTERConnection())
                     {
                         masterConnection.Open();
-                        SqlCommand cmdRestoreDatabase = this.CreateDbCommand(String.Format("RESTORE DATABASE [{0}] FROM DISK = @SourcePath", QuoteIdentifier(databseName)), masterConnection, timeout) as SqlCommand;
+                        SqlCommand cmdRestoreDatabase = this.CreateDbCommand(String.Format("RESTORE DATABASE [{0}] FROM DISK = @SourcePath", EscapeIdentifier(databaseName)), masterConnection, timeout) as SqlCommand;
                         cmdRestoreDatabase.Parameters.Add("SourcePath", SqlDbType.VarChar).Value = sourcePath;
                         cmdRestoreDatabase.ExecuteNonQuery();
                     }
@@ -105,7 +92,7 @@ namespace SqlExecNet.Model.DL
                 {
                     // Reopened in finally so the provider gets its connection back even when the
                     // restore throws.
-                    if (databseName == this.m_connection.Database)
+                    if (databaseName == this.m_connection.Database)
                     {
                         this.m_connection.Open();
                     }
@@ -217,7 +204,7 @@ namespace SqlExecNet.Model.DL
         /// <param name="timeout">Tempo de tempo esgotado.</param>
         internal override void DropTrigger(string trigger, int timeout)
         {
-            (this.CreateDbCommand(String.Format("DROP TRIGGER [{0}]", QuoteIdentifier(trigger)), timeout) as SqlCommand).ExecuteNonQuery();
+            this.CreateDbCommand(String.Format("DROP TRIGGER [{0}]", EscapeIdentifier(trigger)), timeout).ExecuteNonQuery();
         }
 
         /// <summary>
@@ -227,7 +214,7 @@ namespace SqlExecNet.Model.DL
         /// <param name="timeout">Tempo de tempo esgotado.</param>
         internal override void DropStoredProcedure(string storedProcedure, int timeout)
         {
-            (this.CreateDbCommand(String.Format("DROP PROCEDURE [{0}]", QuoteIdentifier(storedProcedure)), timeout) as SqlCommand).ExecuteNonQuery();
+            this.CreateDbCommand(String.Format("DROP PROCEDURE [{0}]", EscapeIdentifier(storedProcedure)), timeout).ExecuteNonQuery();
         }
 
         /// <summary>
@@ -254,7 +241,7 @@ namespace SqlExecNet.Model.DL
         /// <param name="timeout">Tempo de tempo esgotado.</param>
         internal override void DropColumn(string field, string table, int timeout)
         {
-            (this.CreateDbCommand(String.Format("ALTER TABLE [{0}] DROP COLUMN [{1}]", QuoteIdentifier(table), QuoteIdentifier(field)), timeout) as SqlCommand).ExecuteNonQuery();
+            this.CreateDbCommand(String.Format("ALTER TABLE [{0}] DROP COLUMN [{1}]", EscapeIdentifier(table), EscapeIdentifier(field)), timeout).ExecuteNonQuery();
         }
 
         /// <summary>
@@ -264,7 +251,7 @@ namespace SqlExecNet.Model.DL
         /// <param name="timeout">Tempo de tempo esgotado.</param>
         internal override void DropView(string view, int timeout)
         {
-            (this.CreateDbCommand(String.Format("DROP VIEW [{0}]", QuoteIdentifier(view)), timeout) as SqlCommand).ExecuteNonQuery();
+            this.CreateDbCommand(String.Format("DROP VIEW [{0}]", EscapeIdentifier(view)), timeout).ExecuteNonQuery();
         }
 
         /// <summary>
@@ -280,7 +267,7 @@ namespace SqlExecNet.Model.DL
             SqlDataAdapter daResult = this.CreateDataAdapter() as SqlDataAdapter;
             // Both the column and the table are bracket-quoted because identifiers cannot be
             // parameters.
-            this.SetSelectCommandToAdapter(this.CreateDbCommand(String.Format("SELECT DISTINCT [{0}] FROM [{1}]", QuoteIdentifier(column), QuoteIdentifier(table)), timeout), daResult);
+            this.SetSelectCommandToAdapter(this.CreateDbCommand(String.Format("SELECT DISTINCT [{0}] FROM [{1}]", EscapeIdentifier(column), EscapeIdentifier(table)), timeout), daResult);
             daResult.Fill(dsResult);
             // Returns null when there are no rows, unlike the list methods, which return empty
             // lists.
@@ -306,7 +293,7 @@ namespace SqlExecNet.Model.DL
         /// <param name="timeout">Tempo de tempo esgotado.</param>
         internal override void DropTable(string table, int timeout)
         {
-            (this.CreateDbCommand(String.Format("DROP TABLE [{0}]", QuoteIdentifier(table)), timeout) as SqlCommand).ExecuteNonQuery();
+            this.CreateDbCommand(String.Format("DROP TABLE [{0}]", EscapeIdentifier(table)), timeout).ExecuteNonQuery();
         }
 
         /// <summary>
