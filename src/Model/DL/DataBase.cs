@@ -131,14 +131,9 @@ namespace SqlExecNet.Model.DL
         /// </summary>
         public int ExecuteSqlNoQuery(string sql, int timeout)
         {
-            int rowsAffected = 0;
-            IDbCommand cmd = null;
+            IDbCommand cmd = m_dataProvider.CreateDbCommand(sql, timeout);
 
-            cmd = m_dataProvider.CreateDbCommand(sql, timeout);
-
-            rowsAffected = cmd.ExecuteNonQuery();
-
-            return rowsAffected;
+            return cmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -150,9 +145,7 @@ namespace SqlExecNet.Model.DL
         {
             DataTable queryResult = null;
             DataSet ds = new DataSet();
-            IDbCommand cmd = null;
-
-            cmd = m_dataProvider.CreateDbCommand(sql, timeout);
+            IDbCommand cmd = m_dataProvider.CreateDbCommand(sql, timeout);
 
             // The select command stays on m_queryAdapter so UpdateTableFromQuery can later build
             // an update command from it.
@@ -203,18 +196,13 @@ namespace SqlExecNet.Model.DL
         /// </summary>
         public DataTable GetTableContent(string table, int timeout)
         {
-            DataTable contentTable = null;
-            IDbCommand cmd = null;
-
-            cmd = m_dataProvider.CreateDbCommand(string.Format("SELECT * FROM [{0}]", DataProvider.EscapeIdentifier(table)), timeout);
+            IDbCommand cmd = m_dataProvider.CreateDbCommand(string.Format("SELECT * FROM [{0}]", DataProvider.EscapeIdentifier(table)), timeout);
 
             // Keeping the select command on m_tableViewAdapter is what lets UpdateTable write
             // edits back to the same table.
             m_dataProvider.SetSelectCommandToAdapter(cmd, m_tableViewAdapter);
 
-            contentTable = m_dataProvider.ExecuteQueryAdapter(m_tableViewAdapter);
-
-            return contentTable;
+            return m_dataProvider.ExecuteQueryAdapter(m_tableViewAdapter);
         }
 
         /// <summary>

@@ -39,8 +39,7 @@ namespace SqlExecNet.Model.DL
 
         internal override IDataAdapter CreateDataAdapter()
         {
-            IDataAdapter adap = new OleDbDataAdapter();
-            return adap;
+            return new OleDbDataAdapter();
         }
 
         internal override IDbCommand CreateDbCommand(string text, int timeout)
@@ -77,10 +76,7 @@ namespace SqlExecNet.Model.DL
         /// </summary>
         internal override void UpdateTable(IDataAdapter adapter, DataTable table)
         {
-            IDbCommand cmd = null;
-            cmd = GetUpdateCommandFromBuilder(adapter);
-
-            SetUpdateCommandToAdapter(cmd, adapter);
+            SetUpdateCommandToAdapter(GetUpdateCommandFromBuilder(adapter), adapter);
 
             (adapter as OleDbDataAdapter).Update(table);
         }
@@ -95,7 +91,7 @@ namespace SqlExecNet.Model.DL
             // tables and leaving out system tables and views.
             tablesInfo.Tables.Add(cnn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" }));
 
-            if (HasRows(tablesInfo) == true)
+            if (HasRows(tablesInfo))
             {
                 foreach (DataRow row in tablesInfo.Tables[0].Rows)
                 {
@@ -183,16 +179,16 @@ namespace SqlExecNet.Model.DL
 
         internal override void DropColumn(string field, string table, int timeout)
         {
-            OleDbCommand cmd = CreateDbCommand(
-                string.Format("ALTER TABLE [{0}] DROP COLUMN [{1}]", EscapeIdentifier(table), EscapeIdentifier(field)), timeout) as OleDbCommand;
+            IDbCommand cmd = CreateDbCommand(
+                string.Format("ALTER TABLE [{0}] DROP COLUMN [{1}]", EscapeIdentifier(table), EscapeIdentifier(field)), timeout);
 
             cmd.ExecuteNonQuery();
         }
 
         internal override void DropView(string view, int timeout)
         {
-            OleDbCommand cmd = CreateDbCommand(
-                string.Format("DROP VIEW [{0}]", EscapeIdentifier(view)), timeout) as OleDbCommand;
+            IDbCommand cmd = CreateDbCommand(
+                string.Format("DROP VIEW [{0}]", EscapeIdentifier(view)), timeout);
 
             cmd.ExecuteNonQuery();
         }
@@ -230,21 +226,17 @@ namespace SqlExecNet.Model.DL
 
         internal override void DropTable(string table, int timeout)
         {
-            OleDbCommand cmd = CreateDbCommand(
-                string.Format("DROP TABLE [{0}]", EscapeIdentifier(table)), timeout) as OleDbCommand;
+            IDbCommand cmd = CreateDbCommand(
+                string.Format("DROP TABLE [{0}]", EscapeIdentifier(table)), timeout);
 
             cmd.ExecuteNonQuery();
         }
 
         internal override string GetConnectionInfo()
         {
-            string connectionInfo = string.Empty;
-
             OleDbConnection cnn = m_connection as OleDbConnection;
 
-            connectionInfo = string.Format("MS Access{0}{1}", Environment.NewLine, cnn.Provider);
-
-            return connectionInfo;
+            return string.Format("MS Access{0}{1}", Environment.NewLine, cnn.Provider);
         }
 
         internal override DataTable GetTriggers(int timeout)
@@ -260,7 +252,7 @@ namespace SqlExecNet.Model.DL
 
             viewsInfo.Tables.Add(cnn.GetOleDbSchemaTable(OleDbSchemaGuid.Views, null));
 
-            if (HasRows(viewsInfo) == true)
+            if (HasRows(viewsInfo))
             {
                 foreach (DataRow row in viewsInfo.Tables[0].Rows)
                 {
@@ -279,7 +271,7 @@ namespace SqlExecNet.Model.DL
 
             procedureInfo.Tables.Add(cnn.GetOleDbSchemaTable(OleDbSchemaGuid.Procedures, null));
 
-            if (HasRows(procedureInfo) == true)
+            if (HasRows(procedureInfo))
             {
                 foreach (DataRow row in procedureInfo.Tables[0].Rows)
                 {
