@@ -95,12 +95,12 @@ namespace SqlExecNet
             RaiseEvent(new RoutedEventArgs(CtrlDatabaseManager.ConnectionStateChangedEvent));
         }
 
-        private void UpdateTable(DataTable table, bool fromQuery, bool committChanges)
+        private void UpdateTable(DataTable table, bool fromQuery, bool commitChanges)
         {
             if (table != null)
             {
                 this.Cursor = Cursors.Wait;
-                if (committChanges)
+                if (commitChanges)
                 {
                     try
                     {
@@ -264,7 +264,6 @@ namespace SqlExecNet
 
                 recTlbConnect.Fill = FindResource("ImgColor_ConnectDatabase") as VisualBrush;
                 lblTblConnect.Text = Properties.Resources.CommandConnect;
-                pnlConnection.SetConnectionState(isConnectionOpen, message);
                 pnlConnection.SetConnectionState(isConnectionOpen, message);
             }
             this.RefreshWindowStatus(isConnectionOpen);
@@ -666,7 +665,7 @@ namespace SqlExecNet
                     DataTable dtableResult = m_database.ExecuteSqlQuery(sql, pnlConnection.ConnectionData.Timeout);
                     if (dtableResult != null)
                     {
-                        dgrSqlQuery.ItemsSource = dtableResult?.DefaultView;
+                        dgrSqlQuery.ItemsSource = dtableResult.DefaultView;
                     }
                     else
                     {
